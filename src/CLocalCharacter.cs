@@ -89,7 +89,7 @@ namespace AvatarHorror
 
          TMatrix matrix = TMatrix.Identity;
 
-         FlashLight = new CFlashLight( flashLightName, flashLightModelName, matrix, flashLightBoneName, fireModelName, fireBoneName );
+         FlashLight = new CFlashLight( flashLightName, flashLightModelName, matrix, flashLightBoneName, fireModelName, fireBoneName, false, null );
          mCamera = new CPlayerCamera( (int)ESubEntityId.Camera, param.LocalIndex, false );
                   
          AddSubEntity( mCamera );
@@ -111,13 +111,13 @@ namespace AvatarHorror
          PreloadAnimation( (int)EAnimationId.Idle );
          PreloadAnimation( (int)EAnimationId.Walk );
          PreloadAnimation( (int)EAnimationId.Run );
-         PreloadAnimation( (int)EAnimationId.Drown );
+         PreloadAnimation( (int)EAnimationId.Fall );
 
-         // The Drown animation events are hooked only online, where dying can lead to the ghost
+         // The Fall animation events are hooked only online, where dying can lead to the ghost
          // state.
          if( PlayingOnline )
          {
-            RegisterAnimationEventHandlers( (int)EAnimationId.Drown, FallAnimationEventHandler, FallAnimationEventHandler );
+            RegisterAnimationEventHandlers( (int)EAnimationId.Fall, FallAnimationEventHandler, FallAnimationEventHandler );
          }
 
          SubStateMachine.AddState( new TState( (int)ESubState.Alive, OnEnterAliveSubState, OnLoopAliveSubState, OnLeaveAliveSubState ) );
@@ -172,11 +172,11 @@ namespace AvatarHorror
             // including Medium, keeps 1.0.
             switch( value )
             {
-               case (int)EProfileSensitivity.Low:
+               case (int)EAimingSensitivity.Low:
                   aimingSensitivity.X *= CharacterTemplate.LookSensitivityFactor.X;
                   break;
 
-               case (int)EProfileSensitivity.High:
+               case (int)EAimingSensitivity.High:
                   aimingSensitivity.X /= CharacterTemplate.LookSensitivityFactor.X;
                   break;
             }
@@ -185,11 +185,11 @@ namespace AvatarHorror
 
             switch( value )
             {
-               case (int)EProfileSensitivity.Low:
+               case (int)EAimingSensitivity.Low:
                   aimingSensitivity.Y *= CharacterTemplate.LookSensitivityFactor.Y;
                   break;
 
-               case (int)EProfileSensitivity.High:
+               case (int)EAimingSensitivity.High:
                   aimingSensitivity.Y /= CharacterTemplate.LookSensitivityFactor.Y;
                   break;
             }
@@ -260,7 +260,7 @@ namespace AvatarHorror
       {
          base.OnTrigger( trigger );
 
-         if( trigger.Id == (int)ETriggerId.Item )
+         if( trigger.Id == (int)ETriggerId.Relic )
          { 
             // Disabling the trigger first stops the same item from firing again before it is
             // counted. Online, other players learn of the pickup through SyncTrigger.
@@ -274,7 +274,7 @@ namespace AvatarHorror
                SendTriggerMessageToAllPlayers( trigger );
             }
          }
-         else if( trigger.Id == (int)ETriggerId.Store )
+         else if( trigger.Id == (int)ETriggerId.Demo )
          {
             if( Display != null )
             {
@@ -301,7 +301,7 @@ namespace AvatarHorror
       public void ShowMarketplaceDialog()
       {
          CPlayerDisplay displayWithCrosshair = Display as CPlayerDisplay;
-         // The marketplace opens only while the purchase window, shown by a Store trigger, is
+         // The marketplace opens only while the purchase window, shown by a Demo trigger, is
          // open. Without purchase rights, a refusal dialog opens instead.
          bool showDialog = ( displayWithCrosshair != null ) ? displayWithCrosshair.PurchaseWindowOpen : false;
          IController controller = ControllerManager.GetController( ControllerId );
@@ -532,7 +532,7 @@ namespace AvatarHorror
 
       private void OnEnterDeadSubState()
       {
-         PlayAnimation( (int)EAnimationId.Drown, false );
+         PlayAnimation( (int)EAnimationId.Fall, false );
       }
 
       private int OnLoopDeadSubState( TTime elapsed )
@@ -611,7 +611,7 @@ namespace AvatarHorror
          mCamera.Unfreeze();
          mCamera.Target = GetFollowedPlayerPosition();
 
-         SendMessageToAllPlayers( new CMessage( (int)EMessageId.PlayerGhost, true, true, true ) );
+         SendMessageToAllPlayers( new CMessage( (int)ECustomMessage.PlayerGhost, true, true, true ) );
       }
 
       private int OnLoopGhostSubState( TTime elapsed )
@@ -892,7 +892,7 @@ namespace AvatarHorror
       /// </summary>
       public void SyncTrigger( CTrigger trigger )
       {
-         if( ( trigger != null ) && ( trigger.Id == (int)ETriggerId.Item ) )
+         if( ( trigger != null ) && ( trigger.Id == (int)ETriggerId.Relic ) )
          { 
             trigger.Disable();
             mRemotePickedItems++;

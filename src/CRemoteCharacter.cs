@@ -71,13 +71,13 @@ namespace AvatarHorror
 
 			StretchArm ();
 
-			PreloadAnimation ((int)CGameCharacter.EAnimationId.Idle);
-			PreloadAnimation ((int)CGameCharacter.EAnimationId.Run);
-			PreloadAnimation ((int)CGameCharacter.EAnimationId.DeathForward);
-			PreloadAnimation ((int)CGameCharacter.EAnimationId.Fall);
+			PreloadAnimation ((int)EAnimationId.Idle);
+			PreloadAnimation ((int)EAnimationId.Run);
+			PreloadAnimation ((int)EAnimationId.Fall);
+			PreloadAnimation ((int)EAnimationId.Fall);
 
 			// The same handler is registered for both events of the fall animation.
-			RegisterAnimationEventHandlers ((int)CGameCharacter.EAnimationId.Fall,
+			RegisterAnimationEventHandlers ((int)EAnimationId.Fall,
 				new AnimationEventHandler (FallAnimationEventHandler),
 				new AnimationEventHandler (FallAnimationEventHandler));
 
@@ -85,7 +85,7 @@ namespace AvatarHorror
 			SubStateMachine.AddState (new TState ((int)ESubState.Dead, OnEnterDeadSubState, OnLoopDeadSubState, OnLeaveDeadSubState));
 			SubStateMachine.AddState (new TState ((int)ESubState.Ghost, OnEnterGhostSubState, OnLoopGhostSubState, OnLeaveGhostSubState));
 
-			AddSoundSource ((int)ESoundSourceIndex.LFoot, "PlayerFootStep");
+			AddSoundSource ((int)ESoundId.FootStep, "PlayerFootStep");
 		}
 
 		public override void Release ()
@@ -269,7 +269,7 @@ namespace AvatarHorror
 		{
 			// Send the local player a msg so that the freeze
 			// camera is adjusted to the current player.
-			SendMessageToPlayer (new CMessage ((int)ESessionMsg.Freeze, true, true, false), CharacterParams.OnlineId);
+			SendMessageToPlayer (new CMessage ((int)ECustomMessage.PlayerFrozen, true, true, false), CharacterParams.OnlineId);
 		}
 
 		private bool LocalPlayerIsGhost ()
@@ -292,10 +292,10 @@ namespace AvatarHorror
 			base.OnMessageReceived (msg, session);
 
 			// A null message maps to code 0 and falls through to the default case.
-			ESessionMsg eMsg = (msg != null) ? (ESessionMsg)msg.Code : 0;
+			ECustomMessage eMsg = (msg != null) ? (ECustomMessage)msg.Code : 0;
 			switch (eMsg)
 			{
-				case ESessionMsg.Ghost:
+				case ECustomMessage.PlayerGhost:
 					{
 						SubStateMachine.ChangeState ((int)ESubState.Ghost);
 					}
@@ -323,9 +323,7 @@ namespace AvatarHorror
 		/// <param name="trigger">The trigger being evaluated</param>
 		public void SyncTrigger (CTrigger trigger)
 		{
-			// The trigger is matched against a sound id value, so pickup triggers must use that
-			// id.
-			if (trigger != null && trigger.Id == (int)ESoundId.PickItem)
+			if (trigger != null && trigger.Id == (int)ETriggerId.Relic)
 			{
 				++mPickedItems;
 			}

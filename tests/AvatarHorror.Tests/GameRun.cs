@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using System.Threading;
+
+using Engine.Device;
+
+namespace AvatarHorror.Tests
+{
+    /// <summary>
+    /// Runs the game as Program.Main starts it, on its own thread, with a console of the test's:
+    /// its own copy of the parameter files and profile folder, and frames run only for commands.
+    /// </summary>
+    internal sealed class GameRun
+    {
+        private static readonly MethodInfo sMain = typeof(CMainMenu).Assembly.EntryPoint;
+        private readonly StringWriter mOutput = new StringWriter();
+        private readonly Thread mThread;
+
+        public GameRun(Action<JsonObject> editGameParams = null, bool paced = false)
+        {
+            ContentFolder = Path.Combine(Path.GetTempPath(), "AvatarHorrorTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ContentFolder);
+            foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Content")))
+            {
+                File.Copy(file, Path.Combine(ContentFolder, Path.GetFileName(file)));
+            }
+            EditGameParams(game =>
+            {
+                game["ProfileFolder"] = Path.Combine(ContentFolder, "Profiles");
+                if (editGameParams != null)
+                {
+                    editGameParams(game);
+                }
+            });
+            Console = new CConsole(null, mOutput, paced) { ContentFolder = ContentFolder };
+            mThread = new Thread(() =>
+            {
+                CConsole.Current = Console;
+                sMain.Invoke(null, new object[] { new string[0] });
+            });
+        }
+
+        public string ContentFolder { get; private set; }
+        public CConsole Console { get; private set; }
+        public string Output { get { return mOutput.ToString(); } }
+
+        public void EditGameParams(Action<JsonObject> edit)
+        {
+            string path = Path.Combine(ContentFolder, "GameParams.json");
+            JsonObject game = JsonNode.Parse(File.ReadAllText(path)).AsObject();
+            edit(game);
+            File.WriteAllText(path, game.ToJsonString());
+        }
+
+        /// <summary>
+        /// Plays the commands to the end of input and returns all that the game printed.
+        /// </summary>
+        public string Play(params string[] commands)
+        {
+            Send(commands);
+            Console.EndInput();
+            mThread.Start();
+            if (!mThread.Join(TimeSpan.FromMinutes(2)))
+            {
+                throw new TimeoutException("The game did not end:\n" + Output);
+            }
+            return Output;
+        }
+
+        public void Send(params string[] commands)
+        {
+            foreach (string command in commands)
+            {
+                Console.Send(command);
+            }
+        }
+
+        /// <summary>
+        /// Runs a call on the game's thread once the commands sent before it have run.
+        /// </summary>
+        public void Post(Action call)
+        {
+            Console.Post(call);
+        }
+
+        /// <summary>
+        /// Starts the game; Send and Post then drive it.
+        /// </summary>
+        public void Start()
+        {
+            mThread.Start();
+        }
+
+        /// <summary>
+        /// Waits until the output holds the text, and returns the output after its first place.
+        /// </summary>
+        public string WaitFor(string text, int seconds = 30)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                string output = Output;
+                int index = output.IndexOf(text, StringComparison.Ordinal);
+                if (index >= 0)
+                {
+                    return output.Substring(index);
+                }
+                Thread.Sleep(20);
+            }
+            throw new TimeoutException("No \"" + text + "\" in:\n" + Output);
+        }
+
+        public void Stop()
+        {
+            Console.Send("quit");
+            mThread.Join(TimeSpan.FromSeconds(30));
+        }
+    }
+}
