@@ -712,6 +712,12 @@ namespace AvatarHorror
       protected override void StoreLevelResultsInProfile( int levelIndex, bool success )
       {
          CProfileData profileData = GetProfileData();
+
+         // A success records the level reached, one past the level's index, when it is higher.
+         if( success && ( profileData != null ) && ( profileData.LevelReached < levelIndex + 1 ) )
+         {
+            profileData.LevelReached = levelIndex + 1;
+         }
       }
 
       protected override void SubmitScores( bool success )

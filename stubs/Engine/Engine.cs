@@ -9,6 +9,8 @@ using Microsoft.Xna.Framework;
 using Engine.Processes;
 using Engine.Reflection;
 
+[assembly: InternalsVisibleTo("AvatarHorror.Tests")]
+
 namespace Engine
 {
     //---- Time ---

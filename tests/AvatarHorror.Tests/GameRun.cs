@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -48,7 +49,12 @@ namespace AvatarHorror.Tests
 
         public void EditGameParams(Action<JsonObject> edit)
         {
-            string path = Path.Combine(ContentFolder, "GameParams.json");
+            Edit("GameParams", edit);
+        }
+
+        public void Edit(string name, Action<JsonObject> edit)
+        {
+            string path = Path.Combine(ContentFolder, name + ".json");
             JsonObject game = JsonNode.Parse(File.ReadAllText(path)).AsObject();
             edit(game);
             File.WriteAllText(path, game.ToJsonString());
@@ -110,6 +116,26 @@ namespace AvatarHorror.Tests
                 Thread.Sleep(20);
             }
             throw new TimeoutException("No \"" + text + "\" in:\n" + Output);
+        }
+
+        /// <summary>
+        /// The last screen of a layer in the output.
+        /// </summary>
+        public static string Screen(string output, string layer)
+        {
+            int start = output.LastIndexOf("[" + layer + "]");
+            int end = output.IndexOf("\n[", start + 1);
+            return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
+        }
+
+        /// <summary>
+        /// The position of a character in the last screen of the output.
+        /// </summary>
+        public static Engine.TVector3 Position(string output, string name)
+        {
+            string line = output.Substring(output.LastIndexOf("character " + name + " ("));
+            string[] xyz = line.Substring(line.IndexOf('(') + 1, line.IndexOf(')') - line.IndexOf('(') - 1).Split(", ");
+            return new Engine.TVector3(float.Parse(xyz[0], CultureInfo.InvariantCulture), float.Parse(xyz[1], CultureInfo.InvariantCulture), float.Parse(xyz[2], CultureInfo.InvariantCulture));
         }
 
         public void Stop()

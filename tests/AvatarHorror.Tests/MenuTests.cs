@@ -10,13 +10,6 @@ namespace AvatarHorror.Tests
 {
     public class MenuTests
     {
-        private static string Screen(string output, string layer)
-        {
-            int start = output.LastIndexOf("[" + layer + "]");
-            int end = output.IndexOf("\n[", start + 1);
-            return end < 0 ? output.Substring(start) : output.Substring(start, end - start);
-        }
-
         //---- Job 3: Unlock ---
 
         [Fact]
@@ -25,7 +18,7 @@ namespace AvatarHorror.Tests
             string output = new GameRun().Play("press Unlock", "screen");
 
             Assert.Contains("marketplace: the game was not bought", output);
-            Assert.Contains("button Unlock", Screen(output, "MainMenu"));
+            Assert.Contains("button Unlock", GameRun.Screen(output, "MainMenu"));
         }
 
         [Fact]
@@ -50,8 +43,8 @@ namespace AvatarHorror.Tests
             string output = run.Play();
 
             Assert.Contains("open PurchaseConfirmationDialog\n[MainMenu]", output);
-            Assert.DoesNotContain("Unlock", Screen(output, "MainMenu"));
-            string menu = Screen(output, "SinglePlayerMenu");
+            Assert.DoesNotContain("Unlock", GameRun.Screen(output, "MainMenu"));
+            string menu = GameRun.Screen(output, "SinglePlayerMenu");
             Assert.DoesNotContain("Demo", menu);
             Assert.Contains("> button Easy \"Easy\"\n    button Medium \"Medium\"\n    button Hard \"Hard\"\n", menu);
         }
@@ -68,7 +61,7 @@ namespace AvatarHorror.Tests
             Assert.Contains("label EasyHelp: ", easy);
             Assert.Contains("label FullVersion: ", easy);
             Assert.DoesNotContain("SinglePlayerGameMode", output);
-            string demo = Screen(output, "SinglePlayerMenu");
+            string demo = GameRun.Screen(output, "SinglePlayerMenu");
             Assert.Contains("label DemoHelp: ", demo);
             Assert.DoesNotContain("EasyHelp", demo);
             Assert.DoesNotContain("FullVersion", demo);
@@ -111,7 +104,7 @@ namespace AvatarHorror.Tests
 
             Assert.Contains("music volume 0.4", first);
             Assert.StartsWith("music volume 0.4", second);
-            string options = Screen(second, "OptionsScreen");
+            string options = GameRun.Screen(second, "OptionsScreen");
             Assert.Contains("spinner InvertYAxis: Yes", options);
             Assert.Contains("spinner InvertXAxis: Yes", options);
             Assert.Contains("spinner AimingSensitivityX: Low", options);
