@@ -29,6 +29,7 @@ namespace AvatarHorror
         {
             RegisterButtonCallback("StartMatch", OnStartMatch);
             RegisterSpinnerCallback("Arena", OnArenaSelection);
+            RegisterSpinnerCallback("Difficulty", OnDifficultySelection);
 
             // A parameter that is not an IGameMode leaves mGameMode null, and both title windows
             // keep their current visibility.

@@ -24,18 +24,17 @@ namespace Engine.Games
     }
 
     /// <summary>
-    /// Lists the scores of the single-player stage, best first, in the rows Row1, Row2... of its
-    /// layout. Up and down scroll, one row per ScrollingDelay while held; Y may toggle the local
-    /// and global tables.
+    /// A menu that shows a list in the rows of its layout (a prefix and 1, 2...). Up and down
+    /// scroll, one row per ScrollingDelay while held, and the arrows tell when more lie beyond.
     /// </summary>
-    public class CScoreBoardLayer : CMenu
+    public abstract class CListMenu : CMenu
     {
-        private int mOffset;
-        private bool mShowingGlobal;
+        private readonly string mRowPrefix;
         private TTime mHeldTime;
 
-        public CScoreBoardLayer(CLayerParams param) : base(param)
+        protected CListMenu(CLayerParams param, string rowPrefix) : base(param)
         {
+            mRowPrefix = rowPrefix;
             CActionGroup group = new CActionGroup();
             group.AddAction(new TAction(TAction.EDescriptor.KeyDown, Keys.Up, (a, c) => Scroll(-1)));
             group.AddAction(new TAction(TAction.EDescriptor.KeyDown, Keys.Down, (a, c) => Scroll(1)));
@@ -47,35 +46,45 @@ namespace Engine.Games
         }
 
         protected TTime ScrollingDelay { get; set; }
-        protected string ScoreDisplayFormat { get; set; }
-        protected string TimeDisplayFormat { get; set; }
-        protected string ScoreBoardDescriptionLabel { get; set; }
 
-        protected internal override void OnOpen(object param)
+        internal int Offset { get; private set; }
+
+        internal int RowCount
         {
-            base.OnOpen(param);
-            mOffset = 0;
-            mShowingGlobal = false;
-            UpdateTitle(false);
-            Refresh();
+            get
+            {
+                int rows = 0;
+                while (GetWindow(mRowPrefix + (rows + 1)) != null)
+                {
+                    rows++;
+                }
+                return rows;
+            }
         }
 
-        protected void ToggleLocalGlobal()
-        {
-            mShowingGlobal = !mShowingGlobal;
-            mOffset = 0;
-            UpdateTitle(mShowingGlobal);
-            Refresh();
-        }
+        internal abstract int ItemCount { get; }
+
+        /// <summary>
+        /// Fills row i (from 1) with the item at that index, or clears it.
+        /// </summary>
+        internal abstract void ShowRow(int row, int index);
 
         protected virtual void ShowUpArrow(bool show) { }
         protected virtual void ShowDownArrow(bool show) { }
-        protected virtual void UpdateTitle(bool showingGlobal) { }
 
         public override void Update(TTime elapsed)
         {
             base.Update(elapsed);
             mHeldTime += elapsed;
+        }
+
+        /// <summary>
+        /// Shows the list from the top.
+        /// </summary>
+        internal void ShowList()
+        {
+            Offset = 0;
+            Scroll(0);
         }
 
         private void HoldScroll(int step)
@@ -90,49 +99,61 @@ namespace Engine.Games
         {
             mHeldTime.Clear();
             int rows = RowCount;
-            int count = Scores.Count;
-            mOffset = Math.Max(0, Math.Min(mOffset + step, count - rows));
-            Refresh();
+            Offset = Math.Max(0, Math.Min(Offset + step, ItemCount - rows));
+            for (int i = 1; i <= rows; i++)
+            {
+                ShowRow(i, Offset + i - 1);
+            }
+            ShowUpArrow(Offset > 0);
+            ShowDownArrow(Offset + rows < ItemCount);
+        }
+    }
+
+    /// <summary>
+    /// Lists the scores of the single-player stage, best first, in the rows Row1, Row2... of its
+    /// layout; Y may toggle the local and global tables.
+    /// </summary>
+    public class CScoreBoardLayer : CListMenu
+    {
+        private bool mShowingGlobal;
+        private List<CScoreEntry> mScores = new List<CScoreEntry>();
+
+        public CScoreBoardLayer(CLayerParams param) : base(param, "Row")
+        {
         }
 
-        private int RowCount
+        protected string ScoreDisplayFormat { get; set; }
+        protected string TimeDisplayFormat { get; set; }
+        protected string ScoreBoardDescriptionLabel { get; set; }
+
+        internal override int ItemCount { get { return mScores.Count; } }
+
+        protected internal override void OnOpen(object param)
         {
-            get
-            {
-                int rows = 0;
-                while (GetWindow("Row" + (rows + 1)) != null)
-                {
-                    rows++;
-                }
-                return rows;
-            }
+            base.OnOpen(param);
+            mShowingGlobal = true;
+            ToggleLocalGlobal();
         }
 
-        private List<CScoreEntry> Scores
+        protected void ToggleLocalGlobal()
         {
-            get
-            {
-                CLevelParams level = CDatabase.Singleton.GetLevelParams(1, 0);
-                return CScoreTables.Current.Get(1, level.StageId, mShowingGlobal);
-            }
-        }
-
-        private void Refresh()
-        {
-            List<CScoreEntry> scores = Scores;
-            int rows = RowCount;
-            for (int i = 0; i < rows; i++)
-            {
-                int index = mOffset + i;
-                ChangeLabelText("Row" + (i + 1), index < scores.Count ?
-                    string.Format(ScoreDisplayFormat, index + 1, scores[index].Name, scores[index].Score) : "");
-            }
+            mShowingGlobal = !mShowingGlobal;
+            CLevelParams level = CDatabase.Singleton.GetLevelParams(1, 0);
+            mScores = CScoreTables.Current.Get(1, level.StageId, mShowingGlobal);
             if (ScoreBoardDescriptionLabel != null)
             {
-                ChangeLabelText(ScoreBoardDescriptionLabel, CDatabase.Singleton.GetLevelParams(1, 0).Description);
+                ChangeLabelText(ScoreBoardDescriptionLabel, level.Description);
             }
-            ShowUpArrow(mOffset > 0);
-            ShowDownArrow(mOffset + rows < scores.Count);
+            UpdateTitle(mShowingGlobal);
+            ShowList();
+        }
+
+        protected virtual void UpdateTitle(bool showingGlobal) { }
+
+        internal override void ShowRow(int row, int index)
+        {
+            ChangeLabelText("Row" + row, index < mScores.Count ?
+                string.Format(ScoreDisplayFormat, index + 1, mScores[index].Name, mScores[index].Score) : "");
         }
     }
 }
@@ -201,6 +222,10 @@ namespace Engine.Db
             {
                 table = Tables[key] = new List<CScoreEntry>();
             }
+            if (global && table.Exists(e => e.Name == name && e.Score == score))
+            {
+                return;
+            }
             table.Add(new CScoreEntry { Name = name, Score = score });
             table.Sort((a, b) => b.Score.CompareTo(a.Score));
             table.RemoveRange(Math.Min(table.Count, MaxEntries), Math.Max(0, table.Count - MaxEntries));
@@ -219,6 +244,15 @@ namespace Engine.Db
                 }
                 return mTables;
             }
+        }
+
+        /// <summary>
+        /// Every local score, with its game mode and stage.
+        /// </summary>
+        public List<Tuple<int, int, CScoreEntry>> LocalScores()
+        {
+            return Tables.Where(t => t.Key.StartsWith("local/")).SelectMany(t => t.Value.Select(e =>
+                Tuple.Create(int.Parse(t.Key.Split('/')[1]), int.Parse(t.Key.Split('/')[2]), e))).ToList();
         }
 
         private static string Key(int gameModeId, int stageId, bool global)

@@ -526,7 +526,7 @@ namespace Engine.Gui.Toolkit
             Opens = layout.Str("Opens");
         }
 
-        public string Text { get; private set; }
+        public string Text { get; set; }
         public string Opens { get; private set; }
     }
 }

@@ -18,6 +18,7 @@ namespace Engine.Serialization
             { 307, () => new CBotPositionMessage() },
             { 308, () => new CTriggerMessage() },
             { 309, () => new CPlayerDamageMessage() },
+            { CScoresMessage.ScoresCode, () => new CScoresMessage() },
         };
 
         public static byte[] Encode(CMessage message)

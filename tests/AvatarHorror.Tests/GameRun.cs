@@ -18,6 +18,7 @@ namespace AvatarHorror.Tests
         private static readonly MethodInfo sMain = typeof(CMainMenu).Assembly.EntryPoint;
         private readonly StringWriter mOutput = new StringWriter();
         private readonly Thread mThread;
+        private int mRead;
 
         public GameRun(Action<JsonObject> editGameParams = null, bool paced = false)
         {
@@ -100,22 +101,50 @@ namespace AvatarHorror.Tests
         }
 
         /// <summary>
-        /// Waits until the output holds the text, and returns the output after its first place.
+        /// Waits until the output holds the text after what was expected before, and returns
+        /// the output from there to the end of the text.
         /// </summary>
-        public string WaitFor(string text, int seconds = 30)
+        public string Expect(string text, int seconds = 30)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end)
             {
                 string output = Output;
-                int index = output.IndexOf(text, StringComparison.Ordinal);
+                int index = output.IndexOf(text, mRead, StringComparison.Ordinal);
                 if (index >= 0)
                 {
-                    return output.Substring(index);
+                    string seen = output.Substring(mRead, index + text.Length - mRead);
+                    mRead = index + text.Length;
+                    return seen;
                 }
                 Thread.Sleep(20);
             }
-            throw new TimeoutException("No \"" + text + "\" in:\n" + Output);
+            throw new TimeoutException("No \"" + text + "\" in:\n" + Output.Substring(mRead));
+        }
+
+        /// <summary>
+        /// Waits until the commands sent so far have run.
+        /// </summary>
+        public void Sync()
+        {
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            Post(done.Set);
+            if (!done.Wait(TimeSpan.FromSeconds(60)))
+            {
+                throw new TimeoutException("The game did not run its commands:\n" + Output);
+            }
+        }
+
+        /// <summary>
+        /// What the screen command prints now.
+        /// </summary>
+        public string Screen()
+        {
+            Sync();
+            int start = Output.Length;
+            Send("screen");
+            Sync();
+            return Output.Substring(start);
         }
 
         /// <summary>
