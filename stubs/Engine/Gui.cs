@@ -62,7 +62,7 @@ namespace Engine.Gui
         public StringBuilder Text
         {
             get { return TextString != null ? new StringBuilder(TextString) : null; }
-            set { TextString = value != null ? value.ToString() : null; }
+            set { TextString = value != null ? value.ToString() : ""; }
         }
 
         internal string TextString { get; set; }
@@ -76,6 +76,7 @@ namespace Engine.Gui
         internal CSpinner(CLayer layer, JsonElement layout) : base(layer, layout)
         {
             Items = layout.List("Items").Select(item => item.GetString()).ToList();
+            CurrentIndex = (int)layout.Num("Index");
         }
 
         public int CurrentIndex
@@ -192,7 +193,7 @@ namespace Engine.Gui
             CLabel label = GetWindow(name) as CLabel;
             if (label != null)
             {
-                label.TextString = text;
+                label.TextString = text ?? "";
             }
         }
 
@@ -308,11 +309,22 @@ namespace Engine.Gui
             return spinner != null ? spinner.CurrentIndex : 0;
         }
 
+        /// <summary>
+        /// Focuses the first button, and calls each spinner's callback with the item it shows.
+        /// </summary>
         protected internal override void OnOpen(object param)
         {
             base.OnOpen(param);
             mFocus = null;
             ResetFocus();
+            foreach (KeyValuePair<string, Action<CSpinner, int>> entry in mSpinnerCallbacks.ToList())
+            {
+                CSpinner spinner = GetWindow(entry.Key) as CSpinner;
+                if (spinner != null)
+                {
+                    entry.Value(spinner, spinner.CurrentIndex);
+                }
+            }
         }
 
         /// <summary>
@@ -373,21 +385,6 @@ namespace Engine.Gui
                 if (mSpinnerCallbacks.TryGetValue(name, out callback))
                 {
                     callback(spinner, spinner.CurrentIndex);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Calls every registered spinner callback with its spinner's value.
-        /// </summary>
-        internal void CallSpinnerCallbacks()
-        {
-            foreach (KeyValuePair<string, Action<CSpinner, int>> entry in mSpinnerCallbacks.ToList())
-            {
-                CSpinner spinner = GetWindow(entry.Key) as CSpinner;
-                if (spinner != null)
-                {
-                    entry.Value(spinner, spinner.CurrentIndex);
                 }
             }
         }

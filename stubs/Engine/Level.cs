@@ -457,7 +457,7 @@ namespace Engine.Games.Action
 
         /// <summary>
         /// Takes the local player's messages: the level sees each, and a remote player's
-        /// character gets that player's.
+        /// character gets that player's. A player whose level has sent anything has loaded.
         /// </summary>
         private void ReceiveMessages()
         {
@@ -466,10 +466,7 @@ namespace Engine.Games.Action
             while (local != null && local.MessagesAvailable)
             {
                 CMessage message = local.RetrieveMessage();
-                if (message.Code == LevelLoadedMessageCode)
-                {
-                    mLoadedPlayers.Add(message.SenderId);
-                }
+                mLoadedPlayers.Add(message.SenderId);
                 OnMessageReceived(message, session);
                 CCharacter character = GetRemoteCharacter(message.SenderId);
                 if (character != null)

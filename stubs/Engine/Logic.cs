@@ -64,7 +64,8 @@ namespace Engine.Logic
 
     /// <summary>
     /// Runs one state at a time. A loop returns the next state's id; a change made from inside
-    /// a loop stands, whatever that loop returns.
+    /// a loop stands, whatever that loop returns. Once ended, the machine keeps the id of the
+    /// state it left.
     /// </summary>
     public class CStateMachine
     {
@@ -79,7 +80,7 @@ namespace Engine.Logic
         public int CurrentStateId { get; private set; }
         public TTime CurrentStateLoopTime { get; private set; }
         public int CurrentStateLoopCount { get; private set; }
-        public bool Running { get { return CurrentStateId >= 0; } }
+        public bool Running { get; private set; }
 
         public void AddState(TState state)
         {
@@ -97,7 +98,7 @@ namespace Engine.Logic
             if (Running)
             {
                 TState state = mStates[CurrentStateId];
-                CurrentStateId = -1;
+                Running = false;
                 mChanges++;
                 if (state.Leave != null)
                 {
@@ -144,6 +145,7 @@ namespace Engine.Logic
             if (mStates.TryGetValue(stateId, out state))
             {
                 CurrentStateId = stateId;
+                Running = true;
                 CurrentStateLoopTime = new TTime();
                 CurrentStateLoopCount = 0;
                 mChanges++;

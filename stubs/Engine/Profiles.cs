@@ -88,9 +88,8 @@ namespace Engine.Games.Action
 
         protected internal override void OnOpen(object param)
         {
-            base.OnOpen(param);
             CopyFromProfile = true;
-            CallSpinnerCallbacks();
+            base.OnOpen(param);
             CopyFromProfile = false;
             SaveChanges = false;
         }

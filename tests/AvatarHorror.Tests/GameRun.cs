@@ -48,6 +48,25 @@ namespace AvatarHorror.Tests
         public CConsole Console { get; private set; }
         public string Output { get { return mOutput.ToString(); } }
 
+        /// <summary>
+        /// Puts the first player's four spawn points of every arena at the origin, so a level
+        /// starts the same way whichever the game picks.
+        /// </summary>
+        public GameRun PinSpawnPoints()
+        {
+            Edit("ActionGameParams", action =>
+            {
+                foreach (JsonNode arena in action["Arenas"].AsArray())
+                {
+                    for (int row = 1; row <= 4; row++)
+                    {
+                        arena["SpawnPoints"]["PlayerSpawnPoint" + row + "A"]["Position"] = new JsonArray(0.0, 0.0, 0.0);
+                    }
+                }
+            });
+            return this;
+        }
+
         public void EditGameParams(Action<JsonObject> edit)
         {
             Edit("GameParams", edit);

@@ -26,7 +26,7 @@ namespace AvatarHorror.Tests
         [Fact]
         public void TheDemoLoadsShowsTheCounterAndCountsRelics()
         {
-            string output = new GameRun().Play(StartDemo.Concat(new[] { "key W down", "wait 2.5", "key W up", "screen" }).ToArray());
+            string output = new GameRun().PinSpawnPoints().Play(StartDemo.Concat(new[] { "key W down", "wait 2.5", "key W up", "screen" }).ToArray());
 
             Assert.Contains("open SinglePlayerGameMode\nopen LoadingScreen\nopen BlackScreen\nopen PlayerDisplay\nclose LoadingScreen\nclose BlackScreen\n", output);
             Assert.Contains("voice VoiceFindTheRelics\nsound VoiceFindTheRelics\nPlayerDisplay.Message: Find the 3 relics", output);
@@ -37,7 +37,7 @@ namespace AvatarHorror.Tests
         [Fact]
         public void TheDemoBoxHoldsTheDemoLineOffersThePurchaseAndAPurchaseRemovesIt()
         {
-            GameRun run = new GameRun();
+            GameRun run = new GameRun().PinSpawnPoints();
             run.Send(StartDemo);
             run.Send("key D down", "wait 1", "key D up", "key W down", "wait 9", "screen", "button Y", "key W up");
             run.Post(CPlatform.CompletePurchaseForTest);
@@ -58,7 +58,7 @@ namespace AvatarHorror.Tests
         [Fact]
         public void TheBotWakesChasesAttacksAndThePlayerDies()
         {
-            string output = new GameRun().Play(StartDemo.Concat(new[] { "key W down", "wait 2.5", "key W up", "screen", "wait 1.5", "screen", "wait 5", "screen", "wait 5", "screen" }).ToArray());
+            string output = new GameRun().PinSpawnPoints().Play(StartDemo.Concat(new[] { "key W down", "wait 2.5", "key W up", "screen", "wait 1.5", "screen", "wait 5", "screen", "wait 5", "screen" }).ToArray());
 
             string[] screens = output.Split("[SinglePlayerGameMode]");
             Assert.Matches(@"character Demon \(6.0, 0.0, 13.0\) Idle Playing 1", screens[1]);
@@ -75,7 +75,7 @@ namespace AvatarHorror.Tests
         [Fact]
         public void EscapeAndStartPauseTheLevelBackResumesAndQuitLeaves()
         {
-            string output = new GameRun().Play(StartDemo.Concat(new[] { "key S down", "back", "screen", "wait 1", "screen",
+            string output = new GameRun().PinSpawnPoints().Play(StartDemo.Concat(new[] { "key S down", "back", "screen", "wait 1", "screen",
                 "back", "wait 0.5", "screen", "button Start", "press Quit", "screen" }).ToArray());
 
             string[] screens = output.Split("[SinglePlayerGameMode]");
@@ -92,7 +92,7 @@ namespace AvatarHorror.Tests
         public void SuccessShowsTheResultsAndEpilogueSubmitsTheScoreAndStoresTheLevel()
         {
             int levelReached = 0;
-            GameRun run = new GameRun();
+            GameRun run = new GameRun().PinSpawnPoints();
             EditDemoLevel(run, "BotViewDistanceMax", 0);
             EditDemoLevel(run, "BotViewDistanceMin", 0);
             run.Send(StartDemo);

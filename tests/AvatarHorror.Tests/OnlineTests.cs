@@ -89,5 +89,42 @@ namespace AvatarHorror.Tests
             ann.Stop();
             bob.Stop();
         }
+    
+        //---- Job 14: online level ---
+
+        [Fact]
+        public void AnOnlineLevelSharesMovesRelicsTheBotDeathAndResults()
+        {
+            GameRun ann = Player("Ann");
+            GameRun bob = Player("Bob");
+            Host(ann);
+            Join(bob);
+            bob.Sync();
+            ann.Send("wait 0.5", "press StartMatch");
+            ann.Expect("voice VoiceFindTheRelics");
+            bob.Expect("voice VoiceFindTheRelics");
+            bob.Send("key D down", "wait 0.75", "key D up", "key W down");
+            bob.Expect("sound PickItem");
+            ann.Expect("PlayerDisplay.Message: 2 relics to find");
+            string seen = ann.Screen();
+            bob.Expect("TransitionScreen.Text: You are a ghost now.", 60);
+            ann.Expect("notification: Bob is dead");
+            bob.Send("wait 4.5");
+            bob.Sync();
+            string ghost = ann.Screen();
+            ann.Expect("open LevelResultsDialog", 60);
+            string results = GameRun.Screen(ann.Screen(), "LevelResultsDialog");
+            bob.Expect("open LevelResultsDialog", 60);
+            ann.Send("back");
+
+            ann.Expect("open OnlineMatchSetupMenu");
+            bob.Expect("open OnlineMatchSetupMenu");
+            Assert.True(GameRun.Position(seen, "Bob").Z > 3f);
+            Assert.Matches(@"character Bob .* Playing 2", ghost);
+            Assert.Contains("label Name1: Ann\n    label Score1: 0\n", results);
+            Assert.Matches("label Name2: Bob\n    label Score2: [12]\n", results);
+            ann.Stop();
+            bob.Stop();
+        }
     }
 }
