@@ -107,6 +107,12 @@ namespace Engine.Games.Action
             {
                 group.Dispatch(device, input, () => stack.InputLayer == input);
             }
+            while (stack.Deferred.Count > 0)
+            {
+                System.Action action = stack.Deferred[0];
+                stack.Deferred.RemoveAt(0);
+                action();
+            }
             foreach (CLayer layer in stack.Open.ToList())
             {
                 if (layer.IsOpen)

@@ -354,9 +354,13 @@ namespace Engine.Gui
             }
         }
 
+        /// <summary>
+        /// Returns to the parent menu once the input has been handled, so an override may still
+        /// act on this menu after calling the base.
+        /// </summary>
         protected internal virtual void OnCancel(TAction action, EControllerId controllerId)
         {
-            ReturnToParent();
+            Engine.Gui.API.LayerManager.Stack.Deferred.Add(ReturnToParent);
         }
 
         protected internal virtual void OnYButtonPressed(TAction action, EControllerId controllerId)
@@ -499,6 +503,7 @@ namespace Engine.Gui
     {
         public readonly Dictionary<string, CLayer> All = new Dictionary<string, CLayer>();
         public readonly List<CLayer> Open = new List<CLayer>();
+        public readonly List<Action> Deferred = new List<Action>();
 
         /// <summary>
         /// The top open layer that captures input.

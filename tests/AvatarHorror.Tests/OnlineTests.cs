@@ -54,42 +54,113 @@ namespace AvatarHorror.Tests
             run.Expect("open OnlineMatchSetupMenu");
         }
 
+        //---- Job 11: multiplayer menu ---
+
+        [Fact]
+        public void TheMultiplayerMenuIsLockedInTheDemoAndChecksOnlinePlay()
+        {
+            string demo = new GameRun().Play("press Multiplayer", "press XboxLive", "focus SystemLink", "screen");
+            System.Net.Sockets.TcpListener unused = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            unused.Start();
+            int closedPort = ((System.Net.IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            GameRun run = new GameRun(game =>
+            {
+                game["Profile"]["CanPlayOnline"] = false;
+                game["SessionServer"] = "localhost:" + closedPort;
+            });
+            run.Post(CPlatform.CompletePurchaseForTest);
+
+            string output = run.Play("back", "press Multiplayer", "press XboxLive", "back", "press SystemLink", "screen");
+
+            string menu = GameRun.Screen(demo, "MultiplayerMenu");
+            Assert.Contains("button XboxLive \"Xbox LIVE\" (disabled)\n  > button SystemLink \"System Link\" (disabled)", menu);
+            Assert.Contains("label FullVersion", menu);
+            Assert.DoesNotContain("SessionsScreen", demo);
+            Assert.Contains("open OnlinePlayNotAllowedDialog\nclose OnlinePlayNotAllowedDialog\nclose MultiplayerMenu\nopen SessionsScreen", output);
+            string sessions = GameRun.Screen(output, "SessionsScreen");
+            Assert.Contains("label SystemLinkTitle: System Link Sessions\n    label Status: The session server cannot be reached.", sessions);
+        }
+
+        //---- Job 12: sessions screen ---
+
+        [Fact]
+        public void TheSessionsScreenListsHostsJoinsRefreshesAndChecksVersions()
+        {
+            GameRun ann = Player("Ann");
+            GameRun bob = Player("Bob");
+            GameRun cid = Player("Cid", game => game["Version"] = "2.0");
+            Host(ann, "SystemLink");
+            cid.Send("press Multiplayer", "press SystemLink");
+            string listed = GameRun.Screen(cid.Screen(), "SessionsScreen");
+            cid.Send("press Join");
+            cid.Expect("open OlderVersionDialog");
+            bob.Send("press Multiplayer", "press XboxLive");
+            string xboxLive = GameRun.Screen(bob.Screen(), "SessionsScreen");
+            bob.Send("back", "press SystemLink", "press Session1");
+            bob.Expect("open OnlineMatchSetupMenu");
+            cid.Send("back", "press Refresh");
+
+            string refreshed = GameRun.Screen(cid.Screen(), "SessionsScreen");
+
+            string row = @"{0,-16}    {1,1}/{2,1}  {3,4}   {4,7}";
+            Assert.Contains("label Status: 1 session(s) found.\n  > button Session1 \"" + string.Format(row, "Ann", 1, 4, "1.0", "Open") + "\"", listed);
+            Assert.Contains("label SystemLinkTitle", listed);
+            Assert.Contains("label Status: No sessions found.", xboxLive);
+            Assert.Contains("label ABXYButtons", listed);
+            Assert.Contains("label BXYButtons", xboxLive);
+            Assert.Contains(string.Format(row, "Ann", 2, 4, "1.0", "Open"), refreshed);
+            Assert.Contains("button Invite \"Invite Friends\" (disabled)", GameRun.Screen(ann.Screen(), "OnlineMatchSetupMenu"));
+            ann.Stop();
+            bob.Stop();
+            cid.Stop();
+        }
+
         //---- Job 13: match setup ---
 
         [Fact]
         public void TheMatchSetupListsPlayersGivesTheHostTheControlsAndSharesTheSetup()
         {
-            GameRun ann = Player("Ann");
-            GameRun bob = Player("Bob", game => game["Profile"]["Avatar"] = "tall pale wanderer");
+            GameRun ann = Player("Ann", game => game["Profile"]["Avatar"] = "tall pale wanderer");
+            GameRun bob = Player("Bob");
             Host(ann);
             ann.Send("press StartMatch");
             ann.Expect("open NotEnoughPlayersDialog");
-            ann.Send("back");
+            ann.Send("button A");
+            ann.Expect("voice VoiceFindTheRelics");
             Join(bob);
-            bob.Sync();
-            ann.Send("spin Arena 1", "spin Difficulty 2", "wait 1");
+            ann.Expect("notification: Bob has joined the session");
+            string racing = GameRun.Screen(bob.Screen(), "OnlineMatchSetupMenu");
+            ann.Send("back", "press Quit");
+            ann.Expect("open OnlineMatchSetupMenu");
+            ann.Send("spin Arena 1", "spin Difficulty 3", "wait 1");
             string avatar = null;
             int difficulty = 0;
-            ann.Post(() =>
-            {
-                avatar = ((CRemotePlayerProperties)SessionManager.Session.GetPlayerByIndex(1).CustomData).AvatarDescription;
-                difficulty = ((CMultiplayerGameMode)API.LayerManager.GetLayer("MultiplayerGameMode")).CurrentLevelParams.Difficulty;
-            });
+            ann.Post(() => difficulty = ((CMultiplayerGameMode)API.LayerManager.GetLayer("MultiplayerGameMode")).CurrentLevelParams.Difficulty);
             bob.Send("wait 1");
+            bob.Post(() => avatar = ((CRemotePlayerProperties)SessionManager.Session.GetPlayerByIndex(0).CustomData).AvatarDescription);
 
             string host = GameRun.Screen(ann.Screen(), "OnlineMatchSetupMenu");
             string client = GameRun.Screen(bob.Screen(), "OnlineMatchSetupMenu");
+            bob.Send("back", "button A");
+            bob.Expect("open MultiplayerMenu");
+            ann.Send("wait 1");
 
-            Assert.Contains("spinner Arena: Catacombs\n", host);
-            Assert.Contains("  > button StartMatch \"Start Match\"\n    button Invite \"Invite Friends\"\n    label Player1Name: Ann\n    panel Player1IconReady\n    label Player2Name: Bob\n    panel Player2IconReady\n", host);
+            Assert.Contains("label Player1Name: Ann\n    panel Player1IconBusy\n    label Player2Name: Bob\n    panel Player2IconReady\n", racing);
+            Assert.Contains("label RaceInProgress: A race is in progress", racing);
+            Assert.Contains("spinner Arena: Catacombs\n    spinner Difficulty: Hard\n  > button StartMatch \"Start Match\"\n    button Invite \"Invite Friends\"\n", host);
+            Assert.Contains("label Player1Name: Ann\n    panel Player1IconReady\n    label Player2Name: Bob\n    panel Player2IconReady\n", host);
             Assert.Contains("spinner Arena: Catacombs (disabled)", client);
             Assert.Contains("button StartMatch \"Start Match\" (disabled)", client);
+            Assert.DoesNotContain("RaceInProgress", client);
             Assert.Equal("tall pale wanderer", avatar);
-            Assert.Equal(2, difficulty);
+            Assert.Equal(3, difficulty);
+            Assert.Contains("open QuitSessionDialog\nclose QuitSessionDialog\nclose MultiplayerGameMode\nopen MultiplayerMenu\nclose OnlineMatchSetupMenu\n", bob.Output);
+            Assert.Contains("label Player2Name: \n", GameRun.Screen(ann.Screen(), "OnlineMatchSetupMenu"));
             ann.Stop();
             bob.Stop();
         }
-    
+
         //---- Job 14: online level ---
 
         [Fact]
@@ -123,6 +194,55 @@ namespace AvatarHorror.Tests
             Assert.Matches(@"character Bob .* Playing 2", ghost);
             Assert.Contains("label Name1: Ann\n    label Score1: 0\n", results);
             Assert.Matches("label Name2: Bob\n    label Score2: [12]\n", results);
+            ann.Stop();
+            bob.Stop();
+        }
+    
+        //---- Job 15: session changes ---
+
+        [Fact]
+        public void WhenTheHostLeavesTheNextPlayerHostsAndWhenTheSessionEndsTheDialogOpens()
+        {
+            GameRun ann = Player("Ann");
+            GameRun bob = Player("Bob");
+            Host(ann);
+            Join(bob);
+            bob.Sync();
+            ann.Send("wait 0.5", "press StartMatch");
+            bob.Expect("voice VoiceFindTheRelics");
+            ann.Stop();
+
+            bob.Expect("notification: Ann has left the session");
+            bob.Expect("notification: You are the new host");
+            bob.Expect("open OnlineMatchSetupMenu");
+            string setup = GameRun.Screen(bob.Screen(), "OnlineMatchSetupMenu");
+            mServer.Dispose();
+            bob.Expect("open SessionDisconnectedDialog");
+
+            Assert.Contains("spinner Arena: Crypt\n    spinner Difficulty: Medium\n  > button StartMatch \"Start Match\"\n", setup);
+            Assert.Contains("label Player1Name: Bob\n    panel Player1IconReady\n    label Player2Name: \n", setup);
+            bob.Stop();
+        }
+
+        //---- Job 16: invitations ---
+
+        [Fact]
+        public void AcceptingAnInvitationJoinsTheInvitedSession()
+        {
+            GameRun ann = Player("Ann");
+            GameRun bob = Player("Bob");
+            bob.Send("invite");
+            bob.Expect("invite: no invitation");
+            Host(ann);
+            ann.Send("press Invite");
+            ann.Expect("invite dialog: One");
+            ann.Sync();
+
+            bob.Send("invite");
+
+            bob.Expect("close MainMenu\nopen SessionsScreen");
+            bob.Expect("open MultiplayerGameMode\nopen OnlineMatchSetupMenu");
+            Assert.Contains("label Player2Name: Bob", GameRun.Screen(bob.Screen(), "OnlineMatchSetupMenu"));
             ann.Stop();
             bob.Stop();
         }
