@@ -23,7 +23,7 @@ namespace AvatarHorror.Tests
             mServer.Dispose();
         }
 
-        private GameRun Player(string gamertag, Action<JsonObject> edit = null)
+        private GameRun Player(string gamertag, Action<JsonObject> edit = null, Action<JsonObject> editAction = null)
         {
             GameRun run = new GameRun(game =>
             {
@@ -34,6 +34,10 @@ namespace AvatarHorror.Tests
                     edit(game);
                 }
             }, true);
+            if (editAction != null)
+            {
+                run.Edit("ActionGameParams", editAction);
+            }
             run.Post(CPlatform.CompletePurchaseForTest);
             run.Send("back");
             run.Start();
@@ -243,6 +247,97 @@ namespace AvatarHorror.Tests
             bob.Expect("close MainMenu\nopen SessionsScreen");
             bob.Expect("open MultiplayerGameMode\nopen OnlineMatchSetupMenu");
             Assert.Contains("label Player2Name: Bob", GameRun.Screen(bob.Screen(), "OnlineMatchSetupMenu"));
+            ann.Stop();
+            bob.Stop();
+        }
+    
+        //---- Rules that online play rests on ---
+
+        [Fact]
+        public void OnlyTheHostStartsAndOnlyWhenEveryoneIsReadyAskingWhenAlone()
+        {
+            GameRun ann = Player("Ann");
+            GameRun bob = Player("Bob");
+            Host(ann);
+            ann.Send("press StartMatch");
+            ann.Expect("open NotEnoughPlayersDialog");
+            ann.Send("back");
+            ann.Expect("close NotEnoughPlayersDialog");
+            Join(bob);
+            bob.Post(() => SessionManager.Session.LocalPlayersReady = false);
+            bob.Send("press StartMatch", "wait 0.5");
+            bob.Sync();
+            ann.Send("press StartMatch");
+            ann.Expect("open PlayersNotReadyDialog");
+            ann.Send("back", "wait 0.5");
+            ann.Sync();
+
+            Assert.DoesNotContain("LoadingScreen", ann.Output + bob.Output);
+            ann.Stop();
+            bob.Stop();
+        }
+
+        [Fact]
+        public void TheHostSendsTheSetupToNewcomersAloneAndToEveryoneAtTheStart()
+        {
+            string[] setups = new string[5];
+            Func<string> setup = () => CDatabase.Singleton.GetArenaParams("Catacombs").PlayerSpawnPointIndex + "/" +
+                ((CMultiplayerGameMode)API.LayerManager.GetLayer("MultiplayerGameMode")).LevelRandomSeed;
+            GameRun ann = Player("Ann");
+            GameRun bob = Player("Bob");
+            GameRun cid = Player("Cid");
+            Host(ann);
+            Join(bob);
+            ann.Send("spin Arena 1", "wait 0.5");
+            ann.Sync();
+            bob.Send("wait 0.5");
+            bob.Post(() => setups[0] = setup());
+            bob.Sync();
+            Join(cid);
+            cid.Send("wait 0.5");
+            string cidSetup = GameRun.Screen(cid.Screen(), "OnlineMatchSetupMenu");
+            bob.Post(() => setups[1] = setup());
+            ann.Send("press StartMatch");
+            ann.Expect("voice VoiceFindTheRelics");
+            bob.Expect("voice VoiceFindTheRelics");
+            cid.Expect("voice VoiceFindTheRelics");
+            ann.Post(() => setups[2] = setup());
+            bob.Post(() => setups[3] = setup());
+            cid.Post(() => setups[4] = setup());
+            ann.Sync();
+            bob.Sync();
+            cid.Sync();
+
+            Assert.Contains("spinner Arena: Catacombs (disabled)", cidSetup);
+            Assert.Equal(setups[0], setups[1]);
+            Assert.Equal(setups[2], setups[3]);
+            Assert.Equal(setups[2], setups[4]);
+            ann.Stop();
+            bob.Stop();
+            cid.Stop();
+        }
+
+        [Fact]
+        public void EnduranceFallsWithTheDistanceToLivingRemotePlayers()
+        {
+            Action<JsonObject> far = action =>
+            {
+                for (int row = 1; row <= 4; row++)
+                {
+                    action["Arenas"][0]["SpawnPoints"]["PlayerSpawnPoint" + row + "B"]["Position"] = new JsonArray(0.0, 0.0, -150.0);
+                }
+            };
+            GameRun ann = Player("Ann", null, far);
+            GameRun bob = Player("Bob", null, far);
+            Host(ann);
+            Join(bob);
+            bob.Sync();
+            ann.Send("wait 0.5", "press StartMatch");
+            ann.Expect("voice VoiceFindTheRelics");
+            bob.Expect("voice VoiceFindTheRelics");
+
+            ann.Expect("sound HeartBeat", 5);
+            bob.Expect("sound HeartBeat", 5);
             ann.Stop();
             bob.Stop();
         }
