@@ -153,11 +153,9 @@ namespace Engine.Net
                     thread.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
-            }
-            catch (ObjectDisposedException)
-            {
+                // The listener stopped.
             }
         }
 
@@ -174,8 +172,9 @@ namespace Engine.Net
                     }
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is EndOfStreamException)
+            catch (Exception)
             {
+                // The client went away, or the server stopped.
             }
             lock (mLock)
             {
@@ -421,8 +420,9 @@ namespace Engine.Net
                     }
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is EndOfStreamException || ex is InvalidOperationException)
+            catch (Exception)
             {
+                // The server went away, or this game closed the connection.
                 Closed = true;
             }
         }

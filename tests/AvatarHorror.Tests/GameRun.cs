@@ -41,7 +41,7 @@ namespace AvatarHorror.Tests
             {
                 CConsole.Current = Console;
                 sMain.Invoke(null, new object[] { new string[0] });
-            });
+            }) { IsBackground = true };
         }
 
         public string ContentFolder { get; private set; }
