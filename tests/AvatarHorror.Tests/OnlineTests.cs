@@ -58,6 +58,17 @@ namespace AvatarHorror.Tests
             run.Expect("open OnlineMatchSetupMenu");
         }
 
+        /// <summary>
+        /// The host starts the match once the others have joined; everyone plays.
+        /// </summary>
+        private static void StartMatch(GameRun host, params GameRun[] others)
+        {
+            Array.ForEach(others, other => other.Sync());
+            host.Send("wait 0.5", "press StartMatch");
+            host.Expect("voice VoiceFindTheRelics");
+            Array.ForEach(others, other => other.Expect("voice VoiceFindTheRelics"));
+        }
+
         //---- Job 11: multiplayer menu ---
 
         [Fact]
@@ -174,10 +185,7 @@ namespace AvatarHorror.Tests
             GameRun bob = Player("Bob");
             Host(ann);
             Join(bob);
-            bob.Sync();
-            ann.Send("wait 0.5", "press StartMatch");
-            ann.Expect("voice VoiceFindTheRelics");
-            bob.Expect("voice VoiceFindTheRelics");
+            StartMatch(ann, bob);
             bob.Send("key D down", "wait 0.75", "key D up", "key W down");
             bob.Expect("sound PickItem");
             ann.Expect("PlayerDisplay.Message: 2 relics to find");
@@ -201,7 +209,7 @@ namespace AvatarHorror.Tests
             ann.Stop();
             bob.Stop();
         }
-    
+
         //---- Job 15: session changes ---
 
         [Fact]
@@ -211,9 +219,7 @@ namespace AvatarHorror.Tests
             GameRun bob = Player("Bob");
             Host(ann);
             Join(bob);
-            bob.Sync();
-            ann.Send("wait 0.5", "press StartMatch");
-            bob.Expect("voice VoiceFindTheRelics");
+            StartMatch(ann, bob);
             ann.Stop();
 
             bob.Expect("notification: Ann has left the session");
@@ -297,10 +303,7 @@ namespace AvatarHorror.Tests
             cid.Send("wait 0.5");
             string cidSetup = GameRun.Screen(cid.Screen(), "OnlineMatchSetupMenu");
             bob.Post(() => setups[1] = setup());
-            ann.Send("press StartMatch");
-            ann.Expect("voice VoiceFindTheRelics");
-            bob.Expect("voice VoiceFindTheRelics");
-            cid.Expect("voice VoiceFindTheRelics");
+            StartMatch(ann, bob, cid);
             ann.Post(() => setups[2] = setup());
             bob.Post(() => setups[3] = setup());
             cid.Post(() => setups[4] = setup());
@@ -331,10 +334,7 @@ namespace AvatarHorror.Tests
             GameRun bob = Player("Bob", null, far);
             Host(ann);
             Join(bob);
-            bob.Sync();
-            ann.Send("wait 0.5", "press StartMatch");
-            ann.Expect("voice VoiceFindTheRelics");
-            bob.Expect("voice VoiceFindTheRelics");
+            StartMatch(ann, bob);
 
             ann.Expect("sound HeartBeat", 5);
             bob.Expect("sound HeartBeat", 5);
