@@ -341,5 +341,23 @@ namespace AvatarHorror.Tests
             ann.Stop();
             bob.Stop();
         }
+    
+        [Fact]
+        public void PlayersWhoMeetAddEachOthersLocalScoresToTheirGlobalTables()
+        {
+            System.Collections.Generic.List<string> global = new System.Collections.Generic.List<string>();
+            GameRun ann = Player("Ann");
+            GameRun bob = Player("Bob");
+            ann.Post(() => Engine.Games.API.ScoreBoardManager.InsertLocalScore(1, 1, "Ann", 4321));
+            Host(ann);
+            Join(bob);
+            bob.Send("wait 0.5");
+            bob.Post(() => global.AddRange(Engine.Db.CScoreTables.Current.Get(1, 1, true).ConvertAll(e => e.Name + " " + e.Score)));
+            bob.Sync();
+
+            Assert.Equal(new[] { "Ann 4321" }, global);
+            ann.Stop();
+            bob.Stop();
+        }
     }
 }
