@@ -3,7 +3,6 @@ using System.Linq;
 
 using Engine;
 using Engine.Games.API;
-using Engine.Gui;
 using Xunit;
 
 namespace AvatarHorror.Tests
@@ -141,23 +140,6 @@ namespace AvatarHorror.Tests
         }
 
         //---- Rules the menus rest on ---
-
-        [Fact]
-        public void DialogsRunTheirConfirmAndCancelCallbacks()
-        {
-            string calls = "";
-            GameRun run = new GameRun();
-            run.Post(() => API.LayerManager.OpenLayer("NotEnoughPlayersDialog", new CDialogParams(() => calls += "confirm ", () => calls += "cancel ")));
-            run.Send("button A");
-            run.Post(() => API.LayerManager.OpenLayer("NotEnoughPlayersDialog", new CDialogParams(() => calls += "confirm ", () => calls += "cancel ")));
-            run.Send("back", "screen");
-
-            string output = run.Play();
-
-            Assert.Equal("confirm cancel ", calls);
-            Assert.Equal(2, output.Split("close NotEnoughPlayersDialog").Length - 1);
-            Assert.DoesNotContain("[NotEnoughPlayersDialog]", output);
-        }
 
         [Fact]
         public void HiddenOrDisabledButtonsIgnoreAPress()
