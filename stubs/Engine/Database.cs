@@ -209,7 +209,6 @@ namespace Engine.Games
     {
         internal CArenaParams(JsonElement arena)
         {
-            Name = arena.Str("Name");
             AvailableInDemo = arena.Flag("AvailableInDemo");
             Arena = arena;
         }
@@ -217,7 +216,6 @@ namespace Engine.Games
         public bool AvailableInDemo { get; private set; }
         public int PlayerSpawnPointIndex { get; set; }
 
-        internal string Name { get; private set; }
         internal JsonElement Arena { get; private set; }
     }
 

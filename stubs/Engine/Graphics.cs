@@ -61,14 +61,12 @@ namespace Engine.Graphics
     {
         private readonly List<string> mBones = new List<string>();
 
-        public CModel(string name)
+        public CModel()
         {
-            Name = name;
             Visible = true;
             Transform = Matrix.Identity;
         }
 
-        public string Name { get; private set; }
         public bool Visible { get; set; }
         public Matrix Transform { get; set; }
         public TVector3 Position { get; set; }
@@ -289,7 +287,7 @@ namespace Engine.Graphics.API
             {
                 return null;
             }
-            CModel model = new CModel(name);
+            CModel model = new CModel();
             Scene.Models.Add(model);
             return model;
         }

@@ -61,7 +61,7 @@ namespace Engine.Gui
 
         public StringBuilder Text
         {
-            get { return TextString != null ? new StringBuilder(TextString) : null; }
+            get { return new StringBuilder(TextString); }
             set { TextString = value != null ? value.ToString() : ""; }
         }
 

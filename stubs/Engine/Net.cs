@@ -281,7 +281,6 @@ namespace Engine.Net
             session.Players.Add(client);
             Write(client, EFrame.Joined, w =>
             {
-                w.Write(session.Id);
                 w.Write(session.XboxLive);
                 w.Write(client.PlayerId);
                 w.Write(session.HostId);

@@ -301,7 +301,6 @@ namespace Engine.Online
         public CSession(CSessionConnection connection, BinaryReader joined)
         {
             mConnection = connection;
-            Id = joined.ReadInt32();
             IsXboxLive = joined.ReadBoolean();
             LocalId = joined.ReadInt32();
             HostId = joined.ReadInt32();
@@ -314,7 +313,6 @@ namespace Engine.Online
         }
 
         public readonly List<CPlayer> Players = new List<CPlayer>();
-        public int Id { get; private set; }
         public int LocalId { get; private set; }
         public int HostId { get; set; }
         public bool IsXboxLive { get; private set; }
