@@ -70,11 +70,6 @@ namespace Engine.Animation
             }
         }
 
-        public bool Has(int id)
-        {
-            return mAnimations.ContainsKey(id);
-        }
-
         public void SetHandlers(int id, AnimationEventHandler[] handlers)
         {
             mHandlers[id] = handlers;

@@ -64,16 +64,20 @@ namespace Engine.Asset
             return element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out value);
         }
 
-        /// <summary>
-        /// A vector written as [x, y, z].
-        /// </summary>
         public static TVector3 Vec(this JsonElement element, string name)
         {
+            return element.Get(name).Vec();
+        }
+
+        /// <summary>
+        /// A vector written as [x, y, z]; a missing one is zero.
+        /// </summary>
+        public static TVector3 Vec(this JsonElement vector)
+        {
             float[] v = new float[3];
-            int i = 0;
-            foreach (JsonElement item in element.List(name))
+            for (int i = 0; vector.ValueKind == JsonValueKind.Array && i < vector.GetArrayLength(); i++)
             {
-                v[i++] = (float)item.GetDouble();
+                v[i] = (float)vector[i].GetDouble();
             }
             return new TVector3(v[0], v[1], v[2]);
         }

@@ -2,6 +2,7 @@
 // sub-state machine of the game's own, moves by its velocity, plays its template's animations and
 // sounds, and sends and receives its messages when the game is online.
 using System.Collections.Generic;
+using System.Linq;
 
 using Engine.Animation;
 using Engine.Audio.API;
@@ -77,10 +78,7 @@ namespace Engine.Games.Action
             Name = param.Name;
             ControllerId = param.ControllerId;
             mAnimator = new CAnimator(param.Template.Animations);
-            foreach (int id in param.Template.Animations.Keys)
-            {
-                mDefaultAnimationId = mDefaultAnimationId == 0 ? id : mDefaultAnimationId;
-            }
+            mDefaultAnimationId = param.Template.Animations.Keys.FirstOrDefault();
             StateMachine = new Engine.Logic.CStateMachine();
             StateMachine.AddState(new TState((int)EGameCharacterState.Playing, OnEnterPlayingState, OnLoopPlayingState, OnLeavePlayingState));
             StateMachine.AddState(new TState((int)EGameCharacterState.Finished, OnEnterFinishedState, OnLoopFinishedState, null));

@@ -260,7 +260,7 @@ namespace Engine.Games.Action
             {
                 mTriggers.Add(new CTrigger((int)trigger.Num("Id"), (int)trigger.Num("Group"), trigger.Vec("Position"), trigger.Num("Radius")));
             }
-            Route = data.List("Route").Select(node => new TVector3((float)node[0].GetDouble(), (float)node[1].GetDouble(), (float)node[2].GetDouble())).ToList();
+            Route = data.List("Route").Select(node => node.Vec()).ToList();
             manager.CreateCharacters(this, arena);
             Restart();
             foreach (CCharacter character in Characters)
