@@ -211,7 +211,7 @@ namespace AvatarHorror
 			// then update its transform and light transform as well.
 			if (mModel != null)
 			{
-				mModel.Transform = modelTransform.XnaMatrix;
+				mModel.Transform = mModelTransform.XnaMatrix * modelTransform.XnaMatrix;
 				mModel.ApplyTransforms ();
 				if (mLight != null)
 				{
