@@ -37,7 +37,7 @@ namespace AvatarHorror
             FlashLight = null;
 
             // Online mode
-            PlayingOnline = param.GameModeId == 2;
+            PlayingOnline = param.GameModeId == (int)EGameMode.Online;
             // Host and client are both false offline or without a session, so an online game with
             // no session counts as neither.
             PlayingOnlineAsHost = PlayingOnline && session != null && session.IsHost;

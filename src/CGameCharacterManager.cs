@@ -39,7 +39,7 @@ namespace AvatarHorror
             {
                 // Online play uses the arena's style so everyone agrees; offline play picks one at
                 // random, expected to be 0 to 3.
-                int style = (characterParams.GameModeId == 2 ? 
+                int style = (characterParams.GameModeId == (int)EGameMode.Online ? 
                     arena.PlayerSpawnPointIndex : CMath.GetRandomInt(4));
                 // An index or style out of range, or a missing bone, falls back to the identity
                 // transform.

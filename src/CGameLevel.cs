@@ -131,7 +131,7 @@ namespace AvatarHorror
                     SyncTrigger(msg as CTriggerMessage, session);
                     break;
 
-                case 1000:
+                case (int)ECustomMessage.PlayerFrozen:
                     OnPlayerFrozenMessage();
                     break;
 
@@ -207,7 +207,7 @@ namespace AvatarHorror
             for (int i = 0, count = TriggersCount; i < count; i++)
             {
                 CTrigger trigger = GetTrigger(i);
-                if (trigger != null && trigger.Enabled && trigger.Id == 1)
+                if (trigger != null && trigger.Enabled && trigger.Id == (int)ETriggerId.Relic)
                 {
                     // The position is kept and only the facing changes.
                     TVector3 translation = trigger.ModelTransform.Translation;

@@ -41,7 +41,7 @@ namespace AvatarHorror
                 }
 
                 // Show results
-                if (results.GameModeId == 2) // Multi-Player?
+                if (results.GameModeId == (int)EGameMode.Online) // Multi-Player?
                 {
                     ShowMultiplayerResults(results);
                 }

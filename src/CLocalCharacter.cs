@@ -130,9 +130,9 @@ namespace AvatarHorror
             SubStateMachine.AddState( new TState( (int)ESubState.Ghost, OnEnterGhostSubState, OnLoopGhostSubState, OnLeaveGhostSubState ) );
          }
 
-         AddSoundSource( 1, "PlayerFootStep" );
-         AddSoundSource( 6, "HeartBeat" );
-         AddSoundSource( 7, "Fall" );
+         AddSoundSource( (int)ESoundId.FootStep, "PlayerFootStep" );
+         AddSoundSource( (int)ESoundId.HeartBeat, "HeartBeat" );
+         AddSoundSource( (int)ESoundId.Fall, "Fall" );
 
       }
 
@@ -745,7 +745,7 @@ namespace AvatarHorror
 
       private void PlaySounds( float velocity )
       {         
-         CSource source = GetSoundSource( 1 );
+         CSource source = GetSoundSource( (int)ESoundId.FootStep );
 
          if( ( source != null ) && ( velocity > 0.0f ) )
          {
@@ -764,7 +764,7 @@ namespace AvatarHorror
             }
          }
 
-         source = GetSoundSource( 6 );
+         source = GetSoundSource( (int)ESoundId.HeartBeat );
 
          // The heartbeat starts below 0.9 endurance. Its volume rises as endurance falls, with a
          // floor of 0.1 and a maximum of 1.0 at empty.
