@@ -376,10 +376,8 @@ namespace AvatarHorror
 
         int OnLoopHiddenSubState( TTime elapsed )
         {
-            ESubState nextState = ESubState.Hidden;
             // Hidden lasts a single loop; its enter and leave callbacks still run.
-            nextState = ESubState.Patrol;
-            return (int)nextState;
+            return (int)ESubState.Patrol;
         }
 
         void OnLeaveHiddenSubState()

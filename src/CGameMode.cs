@@ -90,19 +90,17 @@ namespace AvatarHorror
 
             // ButtonDown, ButtonUp and ButtonPressed are separate descriptors here. A pause is
             // bound to the press of A and to the down of Start.
-            TAction.EDescriptor buttonDescriptor = (TAction.EDescriptor.ButtonDown);
-            TAction.EDescriptor buttonUpDescriptor = (TAction.EDescriptor.ButtonUp);
-            TAction.EDescriptor pressDescriptor = (TAction.EDescriptor.ButtonPressed);
+            TAction.EDescriptor buttonDescriptor = TAction.EDescriptor.ButtonDown;
 
             group.AddAction(new TAction(buttonDescriptor, Buttons.RightStick, OnResetCamera));
             group.AddAction(new TAction(buttonDescriptor, Buttons.Y, OnPurchase));
             group.AddAction(new TAction(buttonDescriptor, Buttons.Start, OnPause));
-            group.AddAction(new TAction(pressDescriptor, Buttons.A, OnPause));
+            group.AddAction(new TAction(TAction.EDescriptor.ButtonPressed, Buttons.A, OnPause));
             group.AddAction(new TAction(TAction.EDescriptor.LeftAnalogMove, OnWalkAnalog));
             group.AddAction(new TAction(TAction.EDescriptor.RightAnalogMove, OnLookAnalog));
             // Running.
             group.AddAction(new TAction(buttonDescriptor, Buttons.RightTrigger, OnStartRunning));
-            group.AddAction(new TAction(buttonUpDescriptor, Buttons.RightTrigger, OnStopRunning));
+            group.AddAction(new TAction(TAction.EDescriptor.ButtonUp, Buttons.RightTrigger, OnStopRunning));
 
             return group;
         }

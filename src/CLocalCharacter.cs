@@ -87,9 +87,7 @@ namespace AvatarHorror
             mEnduranceDecreaseRate = templateProperties.GetFloatProperty( "EnduranceDecreaseRate" );            
          }
 
-         TMatrix matrix = TMatrix.Identity;
-
-         FlashLight = new CFlashLight( flashLightName, flashLightModelName, matrix, flashLightBoneName, fireModelName, fireBoneName, false, null );
+         FlashLight = new CFlashLight( flashLightName, flashLightModelName, TMatrix.Identity, flashLightBoneName, fireModelName, fireBoneName, false, null );
          mCamera = new CPlayerCamera( (int)ESubEntityId.Camera, param.LocalIndex, false );
                   
          AddSubEntity( mCamera );
@@ -220,8 +218,6 @@ namespace AvatarHorror
       protected override void EnableDisplay( bool enable )
       {
          base.EnableDisplay( enable );
-
-         CPlayerDisplay displayWithCrosshair = Display as CPlayerDisplay;
       }
 
 
@@ -422,7 +418,6 @@ namespace AvatarHorror
       protected override int OnLoopPlayingState( TTime elapsed )
       {
          int fsmState = base.OnLoopPlayingState( elapsed );
-         float velocity = LinearVelocity.Length;
          
          PlaceTorchOnHand();
 
@@ -459,8 +454,6 @@ namespace AvatarHorror
       protected override void OnEnterFinishedState()
       {
          base.OnEnterFinishedState();
-
-         CDisplay displayWithResults = Display; 
 
          if( IsAlive )
          {
@@ -682,7 +675,7 @@ namespace AvatarHorror
             // Max with 1 avoids dividing by zero when the level sets no target.
             int scale = CMath.Max( mTargetItems, 1 );
 
-            return CMath.Clamp( (float)( mPickedItems + mRemotePickedItems ) / (float)scale, 0.0f, 1.0f );
+            return CMath.Clamp( (float)( mPickedItems + mRemotePickedItems ) / scale, 0.0f, 1.0f );
          }
       }
 
@@ -868,7 +861,7 @@ namespace AvatarHorror
 
             if( remotePlayerAliveCount > 0 )
             {
-               averageSqDistance /= (float)remotePlayerAliveCount;
+               averageSqDistance /= remotePlayerAliveCount;
                // The average distance is divided by 150 and clamped. An average of 75 gives a cap
                // of 0.5, and 150 or more gives the floor of 0.1.
                bestMaxEndurance = CMath.Max( 0.1f, 1.0f - CMath.Clamp( averageSqDistance / 150.0f, 0.0f, 1.0f ) );

@@ -45,7 +45,6 @@ namespace AvatarHorror
 			mPickedItems = 0;
 
 			// Set torch instance
-			CPropertyParser parser = param.CustomLevelProperties;
 			string lightName = null;
 			string lightModelName = null;
 			string lightBoneName = null;
@@ -62,18 +61,16 @@ namespace AvatarHorror
 				fireBoneName = templateParser.GetStringProperty ("FireBoneName");
 			}
 
-			TMatrix mtxTransform = TMatrix.Identity;
 			// An identity transform is passed because Update supplies the real hand transform each
 			// frame. The light is cloned under a "_clone" name so it does not share the template
 			// light.
-			FlashLight = new CFlashLight (lightName, lightModelName, mtxTransform, lightBoneName, fireModelName, fireBoneName, 
+			FlashLight = new CFlashLight (lightName, lightModelName, TMatrix.Identity, lightBoneName, fireModelName, fireBoneName, 
 				true, lightName + "_clone");
 
 			StretchArm ();
 
 			PreloadAnimation ((int)EAnimationId.Idle);
 			PreloadAnimation ((int)EAnimationId.Run);
-			PreloadAnimation ((int)EAnimationId.Fall);
 			PreloadAnimation ((int)EAnimationId.Fall);
 
 			// The same handler is registered for both events of the fall animation.
