@@ -237,7 +237,7 @@ namespace AvatarHorror
 
         #endregion
 
-        #region #Region Walk
+        #region Walk
 
         /// <summary>
         /// Movement is horizontal only: Y is dropped before and after normalizing, so slopes never

@@ -169,10 +169,10 @@ namespace AvatarHorror
                     avatar.SyncTrigger(trigger);
                 }
 
-                CRemoteCharacter enemy = GetRemoteCharacter(msg.SenderId) as CRemoteCharacter;
-                if (enemy != null)
+                CRemoteCharacter remoteCharacter = GetRemoteCharacter(msg.SenderId) as CRemoteCharacter;
+                if (remoteCharacter != null)
                 {
-                    enemy.SyncTrigger(trigger);
+                    remoteCharacter.SyncTrigger(trigger);
                 }
             }
         }

@@ -296,10 +296,10 @@ namespace AvatarHorror
 
       public void ShowMarketplaceDialog()
       {
-         CPlayerDisplay displayWithCrosshair = Display as CPlayerDisplay;
+         CPlayerDisplay displayWithPurchaseWindow = Display as CPlayerDisplay;
          // The marketplace opens only while the purchase window, shown by a Demo trigger, is
          // open. Without purchase rights, a refusal dialog opens instead.
-         bool showDialog = ( displayWithCrosshair != null ) ? displayWithCrosshair.PurchaseWindowOpen : false;
+         bool showDialog = ( displayWithPurchaseWindow != null ) ? displayWithPurchaseWindow.PurchaseWindowOpen : false;
          IController controller = ControllerManager.GetController( ControllerId );
 
          if( showDialog )
@@ -685,9 +685,9 @@ namespace AvatarHorror
          // item adds 100. With difficulty 2, 1000 seconds and 3 items on success, the score is 2 ×
          // (200·5 + 300) = 2600.
          int remainingTime = success ? CMath.Max( 1200 - LevelTime.IntSeconds, 0 ) : 0;
-         int remainingItems = mPickedItems * 100;
+         int itemPoints = mPickedItems * 100;
 
-         return CharacterParams.LevelDifficulty * ( ( remainingTime * 5 ) + remainingItems );
+         return CharacterParams.LevelDifficulty * ( ( remainingTime * 5 ) + itemPoints );
       }
 
       protected override CLevelResults.TEntry GetLevelResults( bool success )
@@ -843,7 +843,7 @@ namespace AvatarHorror
          {
             CArray<TSharedCharacterData> sharedData = CharacterParams.SharedData;
             int charCount = sharedData.Size;
-            float averageSqDistance = 0.0f;
+            float averageDistance = 0.0f;
             int remotePlayerAliveCount = 0;
 
             for( int i = 0; i < charCount; i++ )
@@ -852,19 +852,17 @@ namespace AvatarHorror
 
                if( charData.mIsRemote && !charData.mIsDead )
                {
-                  // This adds the plain distance, not the squared one, so the average is in world
-                  // units.
-                  averageSqDistance += ( charData.mPosition - Position ).Length;
+                  averageDistance += ( charData.mPosition - Position ).Length;
                   remotePlayerAliveCount++;
                }
             }
 
             if( remotePlayerAliveCount > 0 )
             {
-               averageSqDistance /= remotePlayerAliveCount;
+               averageDistance /= remotePlayerAliveCount;
                // The average distance is divided by 150 and clamped. An average of 75 gives a cap
                // of 0.5, and 150 or more gives the floor of 0.1.
-               bestMaxEndurance = CMath.Max( 0.1f, 1.0f - CMath.Clamp( averageSqDistance / 150.0f, 0.0f, 1.0f ) );
+               bestMaxEndurance = CMath.Max( 0.1f, 1.0f - CMath.Clamp( averageDistance / 150.0f, 0.0f, 1.0f ) );
             }
          }
 
