@@ -21,7 +21,7 @@ namespace AvatarHorror.Tests
             run.Edit("ActionGameParams", action => action["GameModes"][0]["Levels"][1]["Properties"][property] = value);
         }
 
-        //---- Job 7: the level ---
+        //---- The level ---
 
         [Fact]
         public void TheDemoLoadsShowsTheCounterAndCountsRelics()
@@ -53,7 +53,7 @@ namespace AvatarHorror.Tests
             Assert.True(GameRun.Position(output, "Player One").Z > 17.5f);
         }
 
-        //---- Job 8: the bot ---
+        //---- The bot ---
 
         [Fact]
         public void TheBotWakesChasesAttacksAndThePlayerDies()
@@ -70,7 +70,7 @@ namespace AvatarHorror.Tests
             Assert.Contains("label GameOver: Game over", GameRun.Screen(output, "LevelResultsDialog"));
         }
 
-        //---- Job 9: pause ---
+        //---- Pause ---
 
         [Fact]
         public void EscapeAndStartPauseTheLevelBackResumesAndQuitLeaves()
@@ -86,7 +86,7 @@ namespace AvatarHorror.Tests
             Assert.Matches(@"open PauseMenu\n(sound .*\n)*close PauseMenu\nclose PlayerDisplay\nclose SinglePlayerGameMode\nopen MainMenu\n\[MainMenu\]", output);
         }
 
-        //---- Job 10: results ---
+        //---- Results ---
 
         [Fact]
         public void SuccessShowsTheResultsAndEpilogueSubmitsTheScoreAndStoresTheLevel()

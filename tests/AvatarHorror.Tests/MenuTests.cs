@@ -9,7 +9,7 @@ namespace AvatarHorror.Tests
 {
     public class MenuTests
     {
-        //---- Job 3: Unlock ---
+        //---- Unlock ---
 
         [Fact]
         public void UnlockInTheDemoAsksTheMarketplaceWhichDoesNotSell()
@@ -48,7 +48,7 @@ namespace AvatarHorror.Tests
             Assert.Contains("> button Easy \"Easy\"\n    button Medium \"Medium\"\n    button Hard \"Hard\"\n", menu);
         }
 
-        //---- Job 4: single-player menu ---
+        //---- Single-player menu ---
 
         [Fact]
         public void TheDemoMenuOffersDemoAndFocusShowsHelpAndTheFullVersionPrompt()
@@ -89,7 +89,7 @@ namespace AvatarHorror.Tests
             Assert.Equal(difficulty, started);
         }
 
-        //---- Job 5: options ---
+        //---- Options ---
 
         [Fact]
         public void OptionsShowTheProfileAndKeepChangesAfterARestart()
@@ -110,7 +110,7 @@ namespace AvatarHorror.Tests
             Assert.Contains("spinner AimingSensitivityY: Medium", options);
         }
 
-        //---- Job 6: scoreboard ---
+        //---- Scoreboard ---
 
         [Fact]
         public void TheScoreboardListsScoresBestFirstScrollsAndTogglesTables()

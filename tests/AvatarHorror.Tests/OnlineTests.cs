@@ -69,7 +69,7 @@ namespace AvatarHorror.Tests
             Array.ForEach(others, other => other.Expect("voice VoiceFindTheRelics"));
         }
 
-        //---- Job 11: multiplayer menu ---
+        //---- Multiplayer menu ---
 
         [Fact]
         public void TheMultiplayerMenuIsLockedInTheDemoAndChecksOnlinePlay()
@@ -97,7 +97,7 @@ namespace AvatarHorror.Tests
             Assert.Contains("label SystemLinkTitle: System Link Sessions\n    label Status: The session server cannot be reached.", sessions);
         }
 
-        //---- Job 12: sessions screen ---
+        //---- Sessions screen ---
 
         [Fact]
         public void TheSessionsScreenListsHostsJoinsRefreshesAndChecksVersions()
@@ -131,7 +131,7 @@ namespace AvatarHorror.Tests
             cid.Stop();
         }
 
-        //---- Job 13: match setup ---
+        //---- Match setup ---
 
         [Fact]
         public void TheMatchSetupListsPlayersGivesTheHostTheControlsAndSharesTheSetup()
@@ -176,7 +176,7 @@ namespace AvatarHorror.Tests
             bob.Stop();
         }
 
-        //---- Job 14: online level ---
+        //---- Online level ---
 
         [Fact]
         public void AnOnlineLevelSharesMovesRelicsTheBotDeathAndResults()
@@ -210,7 +210,7 @@ namespace AvatarHorror.Tests
             bob.Stop();
         }
 
-        //---- Job 15: session changes ---
+        //---- Session changes ---
 
         [Fact]
         public void WhenTheHostLeavesTheNextPlayerHostsAndWhenTheSessionEndsTheDialogOpens()
@@ -234,7 +234,7 @@ namespace AvatarHorror.Tests
             bob.Stop();
         }
 
-        //---- Job 16: invitations ---
+        //---- Invitations ---
 
         [Fact]
         public void AcceptingAnInvitationJoinsTheInvitedSession()
